@@ -53,10 +53,10 @@ namespace Garlavia.WIMS.PlatformInstaller.InstallActions {
         /// </summary>
         public ServSideIndirectIFaceInstallAction() {
             InitializeComponent();
-            serviceWrapperExeName = "ntinterface.exe";
-            ntIniFileName = "ntinterface.ini";
-            collectorServiceWraperExeName = "ntinterface.exe";
-            collectorNtIniFileName = "ntinterface.ini";
+            ServiceWrapperExeName = "ntinterface.exe";
+            ServiceIniFileName = "ntinterface.ini";
+            CollectorServiceWraperExeName = "ntinterface.exe";
+            CollectorServiceIniFileName = "ntinterface.ini";
         }
 
         /// <summary>
@@ -127,17 +127,17 @@ namespace Garlavia.WIMS.PlatformInstaller.InstallActions {
                 throw new InvalidOperationException(errMsg);
             }
 
-            serviceName = "Garlavia_WIMS_" + ifaceShortName + "_Interface";
-            collectorServiceName = "Garlavia_WIMS_" + collectorIFaceShortName + "_Collector";
+            ServiceName = "Garlavia_WIMS_" + ifaceShortName + "_Interface";
+            CollectorServiceName = "Garlavia_WIMS_" + collectorIFaceShortName + "_Collector";
 
-            appDir = Context.Parameters["APPDIR"];
-            if(appDir == null) {
+            AppDir = Context.Parameters["APPDIR"];
+            if(AppDir == null) {
                 String errMsg = "APPDIR parameter not passed from MSI!";
                 Context.LogMessage(errMsg);
                 throw new InvalidOperationException(errMsg);
             }
 
-            appDir = Context.Parameters["AppDir"].Trim();
+            AppDir = Context.Parameters["AppDir"].Trim();
 
             Context.LogMessage("Parameters retreieved successfully!");
         }
@@ -148,13 +148,13 @@ namespace Garlavia.WIMS.PlatformInstaller.InstallActions {
         /// Overrides the function to create the NT.ini file. This is where the 
         /// contents of the file should differ based on interface type (Direct/Indirect).
         /// </summary>
-        protected override void CreateNTINIFile() {
-            String pathname = System.IO.Path.Combine(this.appDir, ntIniFileName);
+        protected override void CreateServiceINIFile() {
+            String pathname = System.IO.Path.Combine(this.AppDir, ServiceIniFileName);
             Context.LogMessage("Writing service ini file to " + pathname);
 
             using(StreamWriter w = new StreamWriter(pathname)) {
                 w.WriteLine("[Settings]");
-                w.WriteLine(String.Format("ServiceName={0}", serviceName));
+                w.WriteLine(String.Format("ServiceName={0}", ServiceName));
                 w.WriteLine("ProcCount=1");
                 w.WriteLine("[Process0]");
                 w.WriteLine(String.Format("CommandLine={0} NTSERVICE", ifaceShortName + ".exe"));
@@ -168,13 +168,13 @@ namespace Garlavia.WIMS.PlatformInstaller.InstallActions {
         /// Overrides the function to create the NT.ini file for a collector. This is where the 
         /// contents of the file should differ based on interface type (Direct/Indirect).
         /// </summary>
-        protected override void CreateCollectorNTINIFile() {
-            String pathname = System.IO.Path.Combine(this.appDir + "Collector\\", ntIniFileName);
+        protected override void CreateCollectorServiceINIFile() {
+            String pathname = System.IO.Path.Combine(this.AppDir + "Collector\\", ServiceIniFileName);
             Context.LogMessage("Writing collector service ini file to " + pathname);
 
             using(StreamWriter w = new StreamWriter(pathname)) {
                 w.WriteLine("[Settings]");
-                w.WriteLine(String.Format("ServiceName={0}", collectorServiceName));
+                w.WriteLine(String.Format("ServiceName={0}", CollectorServiceName));
                 w.WriteLine("ProcCount=1");
                 w.WriteLine("[Process0]");
                 w.WriteLine(String.Format("CommandLine={0} NTSERVICE", collectorIFaceShortName + ".exe"));
@@ -193,16 +193,16 @@ namespace Garlavia.WIMS.PlatformInstaller.InstallActions {
             GetParameters();
 
             if (installInterface){
-                Context.LogMessage("Creating " + iniFileName);
-                CreateNTINIFile();
+                Context.LogMessage("Creating " + ServiceIniFileName);
+                CreateServiceINIFile();
                 CreateAllServiceControlFiles();
                 Context.LogMessage("Installing service");
                 RunBatchFile("service_install.bat");
             }
 
             if (installCollector){
-                Context.LogMessage("Creating " + collectorIniFileName);
-                CreateCollectorNTINIFile();
+                Context.LogMessage("Creating " + CollectorServiceIniFileName);
+                CreateCollectorServiceINIFile();
                 CreateAllCollectorServiceControlFiles();
             }
 
@@ -237,7 +237,7 @@ namespace Garlavia.WIMS.PlatformInstaller.InstallActions {
             //find and erase the interfaces .bat files
             System.IO.DirectoryInfo di = null;
             try {
-                di = new DirectoryInfo(appDir);
+                di = new DirectoryInfo(AppDir);
             } catch(Exception ex) {
                 return;
             }
@@ -259,7 +259,7 @@ namespace Garlavia.WIMS.PlatformInstaller.InstallActions {
             //find and erase the interfaces nt.ini file
             System.IO.DirectoryInfo di = null;
             try {
-                di = new DirectoryInfo(appDir);
+                di = new DirectoryInfo(AppDir);
             } catch(Exception ex) {
                 return;
             }
@@ -279,7 +279,7 @@ namespace Garlavia.WIMS.PlatformInstaller.InstallActions {
         protected void RemoveCollectorBatchFiles() {
             System.IO.DirectoryInfo di = null;
             try {
-                di = new DirectoryInfo(appDir);
+                di = new DirectoryInfo(AppDir);
             } catch(Exception ex) {
                 return;
             }
@@ -304,7 +304,7 @@ namespace Garlavia.WIMS.PlatformInstaller.InstallActions {
             //find and erase the collectors nt.ini file
             System.IO.DirectoryInfo di = null;
             try {
-                di = new DirectoryInfo(appDir);
+                di = new DirectoryInfo(AppDir);
             } catch(Exception ex) {
                 return;
             }
