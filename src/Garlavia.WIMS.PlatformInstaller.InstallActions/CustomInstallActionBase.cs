@@ -412,7 +412,7 @@ namespace Garlavia.WIMS.PlatformInstaller.InstallActions
                         break;
 
                     default:
-                        Context.LogMessage(String.Format("DBMS type not found."));
+                        Context.LogMessage("DBMS type not found.");
                         sw.WriteLine("HACHWIMS_CONNECTION_DBTYPE=???");
                         sw.WriteLine("HACHWIMS_CONNECTION_PROVIDER=???");
                         break;

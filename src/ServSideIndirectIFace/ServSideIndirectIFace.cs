@@ -238,7 +238,7 @@ namespace Garlavia.WIMS.PlatformInstaller.InstallActions {
             System.IO.DirectoryInfo di = null;
             try {
                 di = new DirectoryInfo(AppDir);
-            } catch(Exception ex) {
+            } catch(Exception) {
                 return;
             }
 
@@ -260,7 +260,7 @@ namespace Garlavia.WIMS.PlatformInstaller.InstallActions {
             System.IO.DirectoryInfo di = null;
             try {
                 di = new DirectoryInfo(AppDir);
-            } catch(Exception ex) {
+            } catch(Exception) {
                 return;
             }
 
@@ -280,7 +280,7 @@ namespace Garlavia.WIMS.PlatformInstaller.InstallActions {
             System.IO.DirectoryInfo di = null;
             try {
                 di = new DirectoryInfo(AppDir);
-            } catch(Exception ex) {
+            } catch(Exception) {
                 return;
             }
 
@@ -305,7 +305,7 @@ namespace Garlavia.WIMS.PlatformInstaller.InstallActions {
             System.IO.DirectoryInfo di = null;
             try {
                 di = new DirectoryInfo(AppDir);
-            } catch(Exception ex) {
+            } catch(Exception) {
                 return;
             }
 
