@@ -26,8 +26,8 @@ namespace Garlavia.WIMS.PlatformInstaller.InstallActions.Tests
             var installAction = new ServiceInstallAction { Context = new InstallContext() };
             installAction.Context.Parameters["AppDir"] = appDir;
             installAction.Context.Parameters["action"] = action;
-            installAction.Context.Parameters["dbType"] = "13873";
-            installAction.Context.Parameters["Edition"] = "11103";
+            installAction.Context.Parameters["dbType"] = ((int)OpssqlDbms.MsSqlServ2012).ToString();
+            installAction.Context.Parameters["Edition"] = ((int)OpssqlEdition.Professional).ToString();
             installAction.Context.Parameters["serverlocation"] = " dbhost\\wims ";
             return installAction;
         }
@@ -50,14 +50,14 @@ namespace Garlavia.WIMS.PlatformInstaller.InstallActions.Tests
         }
 
         [Theory]
-        [InlineData("11106", "2", "SQLOLEDB")]
-        [InlineData("11107", "2", "SQLNCLI")]
-        [InlineData("11110", "1", "OraOLEDB.Oracle")]
-        [InlineData("1", "???", "???")]
-        public void SystemIniNamesTheProviderOfTheDbms(string dbType, string opssqlType, string provider)
+        [InlineData(OpssqlDbms.MsSqlServ2000, "2", "SQLOLEDB")]
+        [InlineData(OpssqlDbms.MsSqlServ2005, "2", "SQLNCLI")]
+        [InlineData(OpssqlDbms.Oracle10G, "1", "OraOLEDB.Oracle")]
+        [InlineData((OpssqlDbms)1, "???", "???")]
+        public void SystemIniNamesTheProviderOfTheDbms(OpssqlDbms dbType, string opssqlType, string provider)
         {
             var action = Action();
-            action.Context.Parameters["dbType"] = dbType;
+            action.Context.Parameters["dbType"] = ((int)dbType).ToString();
 
             string[] ini = SystemIni(action);
 
@@ -69,7 +69,7 @@ namespace Garlavia.WIMS.PlatformInstaller.InstallActions.Tests
         public void ServerLocationIsLocalForLiteAndRequiredOtherwise()
         {
             var lite = Action();
-            lite.Context.Parameters["Edition"] = "11100";
+            lite.Context.Parameters["Edition"] = ((int)OpssqlEdition.Lite).ToString();
             Assert.Equal("HACHWIMS_CONNECTION_DATASOURCE=(local)\\OPSSQL", SystemIni(lite)[2]);
 
             var professional = Action();
